@@ -31,7 +31,7 @@ namespace BadassVpn {
             // seconds cover both phases.
             if (value == ConnectionVisual.Starting) { frame = 0; elapsed.Restart(); }
             else if (value == ConnectionVisual.Waiting && !elapsed.IsRunning) { elapsed.Start(); }
-            else if (value == ConnectionVisual.Disconnected) { elapsed.Reset(); }
+            else if (value == ConnectionVisual.Hidden) { elapsed.Reset(); }
             AccessibleDescription = Title(value);
             UpdateAnimation(); Invalidate();
         }
@@ -53,7 +53,7 @@ namespace BadassVpn {
         }
         protected override void OnPaint(PaintEventArgs e) {
             var g = e.Graphics; g.Clear(BackColor);
-            if (phase == ConnectionVisual.Disconnected) { return; }
+            if (phase == ConnectionVisual.Hidden) { return; }
             var active = phase == ConnectionVisual.Starting || phase == ConnectionVisual.Waiting || phase == ConnectionVisual.Stopping;
             var accent = Color.FromArgb(195, 59, 50);
             // The glyph alpha pulses between 0.30 and 1.0 at 3 radians per second, about every 2.1

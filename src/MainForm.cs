@@ -67,7 +67,7 @@ namespace BadassVpn {
    if(closed)return;
    // The running operation takes priority over the polled state. A running tunnel counts as
    // connected only when every seen peer is recent, so with 3 seen and 2 recent it stays Waiting.
-   var visual=operation!=ConnectionVisual.Hidden?operation:last.State==TunnelState.Starting?ConnectionVisual.Starting:last.State==TunnelState.Stopping?ConnectionVisual.Stopping:last.State==TunnelState.Running?!last.StatisticsAvailable?ConnectionVisual.Failed:last.SeenPeers>0&&last.RecentPeers==last.SeenPeers?ConnectionVisual.Connected:ConnectionVisual.Waiting:last.State==TunnelState.Unknown?ConnectionVisual.Failed:ConnectionVisual.Hidden;
+   var visual=operation!=ConnectionVisual.Hidden?operation:last.State==TunnelState.Starting?ConnectionVisual.Starting:last.State==TunnelState.Stopping?ConnectionVisual.Stopping:last.State==TunnelState.Running?!last.StatisticsAvailable?ConnectionVisual.Unknown:last.SeenPeers>0&&last.RecentPeers==last.SeenPeers?ConnectionVisual.Connected:ConnectionVisual.Waiting:last.State==TunnelState.Unknown?ConnectionVisual.Unknown:ConnectionVisual.Hidden;
    connectionMotion.SetPhase(visual);connectionMotion.Visible=visual!=ConnectionVisual.Hidden;motionRow.Height=visual==ConnectionVisual.Hidden?0:160;
    bool active=!Selectable();
    servers.Enabled=!busy&&(Selectable()||last.State==TunnelState.Running);

@@ -20,11 +20,10 @@ public static class SelfTests {
         Directory.CreateDirectory(directory);
         using (var motion = new ConnectionMotion { Size = new Size(640, 156) })
             for (int i = 0; i < 90; i++) {
-                // Frames 0–19 show Waiting, 20–64 Connected and 65–89 Complete. The progress value
-                // i/20 runs from 0 up to 4.45, so it goes past 1 once the first phase is over.
+                // Frames 0–19 show Waiting and 20–89 Connected. The progress value i/20 runs from
+                // 0 up to 4.45, so it goes past 1 once the first phase is over.
                 motion.PreviewFrame(i < 20 ? ConnectionVisual.Waiting
-                    : i < 65 ? ConnectionVisual.Connected
-                    : ConnectionVisual.Complete, i / 20f);
+                    : ConnectionVisual.Connected, i / 20f);
                 using (var bitmap = new Bitmap(640, 156)) {
                     motion.DrawToBitmap(bitmap, new Rectangle(0, 0, 640, 156));
                     bitmap.Save(Path.Combine(directory, "frame-" + i.ToString("D3") + ".png"));
