@@ -4,7 +4,7 @@
 It serves, over HTTPS on this machine, only the routes that AccessApi (src/AccessApi.cs) calls, with
 the fields that AccessApi and AccessPanel read. Being a billing stand-in it answers unpaid: orders
 stay pending, no subscription is active and provision is refused. State lives in memory.
-Started by start.sh beside it: python3 server.py CERT KEY
+Started by the script "start" beside it: python3 server.py CERT KEY
 """
 import json
 import re
