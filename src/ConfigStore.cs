@@ -123,6 +123,16 @@ namespace BadassVpn
             RejectLinks();
             if (!File.Exists(PathName))
                 return null;
+            // The folder must be as SecureFolder leaves it: owned by Administrators, with rules for
+            // SYSTEM and Administrators only, so a file planted before any save is refused.
+            DirectorySecurity security = Directory.GetAccessControl(Folder);
+            SecurityIdentifier system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+            SecurityIdentifier administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            if (!administrators.Equals(security.GetOwner(typeof(SecurityIdentifier))))
+                throw new UnauthorizedAccessException();
+            foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
+                if (!system.Equals(rule.IdentityReference) && !administrators.Equals(rule.IdentityReference))
+                    throw new UnauthorizedAccessException();
             byte[] protectedBytes;
             using (FileStream input = new FileStream(PathName, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
