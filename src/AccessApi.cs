@@ -91,14 +91,16 @@ namespace BadassVpn {
             request.AllowAutoRedirect = false;
             request.Accept = "application/json";
             if (auth) { request.Headers["Authorization"] = "Bearer " + Text(state, "token"); }
-            if (body != null) {
-                var bytes = Encoding.UTF8.GetBytes(JsonCodec.Serialize(body));
-                request.ContentType = "application/json; charset=utf-8";
-                request.ContentLength = bytes.Length;
-                using (var stream = request.GetRequestStream()) { stream.Write(bytes, 0, bytes.Length); }
-            }
             HttpWebResponse response;
-            try { response = (HttpWebResponse)request.GetResponse(); }
+            try {
+                if (body != null) {
+                    var bytes = Encoding.UTF8.GetBytes(JsonCodec.Serialize(body));
+                    request.ContentType = "application/json; charset=utf-8";
+                    request.ContentLength = bytes.Length;
+                    using (var stream = request.GetRequestStream()) { stream.Write(bytes, 0, bytes.Length); }
+                }
+                response = (HttpWebResponse)request.GetResponse();
+            }
             catch (WebException failure) {
                 // HTTP error responses still carry a body; only transport failures with no
                 // response end here.

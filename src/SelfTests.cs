@@ -243,6 +243,17 @@ public static class SelfTests {
                 System.Net.SecurityProtocolType.Tls12 &&
                 System.Net.ServicePointManager.ServerCertificateValidationCallback == null);
         });
+        test("checkout without a reachable service reports no connection", () => {
+            // A proxy on a closed port of this machine makes the first POST fail before any
+            // reply, as an unreachable service does.
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start(); int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+            var proxy = System.Net.WebRequest.DefaultWebProxy;
+            System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy(System.Net.IPAddress.Loopback.ToString(), port);
+            try { new AccessApi(false, false).Checkout("month", "fixture@example.com"); throw new Exception("Checkout succeeded"); }
+            catch (AccessProblem problem) { Assert(problem.Message.StartsWith("Нет связи с сервисом.")); }
+            finally { System.Net.WebRequest.DefaultWebProxy = proxy; }
+        });
         test("brand icon embedded", () => {
             using (var icon = Brand.AppIcon()) Assert(icon.Width > 0 && icon.Height > 0);
         });
