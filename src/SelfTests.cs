@@ -286,6 +286,12 @@ public static class SelfTests {
                     Assert(changed);
                     motion.SetPhase(ConnectionVisual.Connected);
                     Assert(ConnectionMotion.Title(motion.Phase) == "СЕРВЕР ОТВЕЧАЕТ");
+                    // A wait that follows a reply counts its seconds from zero, not from the first wait.
+                    System.Threading.Thread.Sleep(300);
+                    motion.SetPhase(ConnectionVisual.Waiting);
+                    var clock = (System.Diagnostics.Stopwatch)typeof(ConnectionMotion).GetField("elapsed",
+                        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(motion);
+                    Assert(clock.ElapsedMilliseconds < 300);
                     motion.SetPhase(ConnectionVisual.Hidden);
                     Assert(motion.Phase == ConnectionVisual.Hidden);
                 }
