@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
 using System.IO.Pipes;
-using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading.Tasks;

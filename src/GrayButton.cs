@@ -1,7 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using System.ServiceProcess;
-using Microsoft.Win32;
 
 namespace BadassVpn
 {
