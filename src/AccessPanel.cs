@@ -114,11 +114,11 @@ namespace BadassVpn
                 {
                     string selected = Ids[plans.SelectedIndex], receipt = email.Text.Trim();
                     var checkout = await Task.Run(() => api.Checkout(selected, receipt));
-                    string url = AccessApi.Text(checkout, "confirmation_token");
+                    string token = AccessApi.Text(checkout, "confirmation_token");
                     // The checkout form opens only for a token of the form "ct-" plus 5 to 256
                     // letters, digits, '_' or '-'; anything else is silently skipped and the
                     // status refresh below still runs.
-                    if (Regex.IsMatch(url, @"\Act-[a-zA-Z0-9_-]{5,256}\z")) using (CheckoutForm form = new CheckoutForm(url)) form.ShowDialog(FindForm());
+                    if (Regex.IsMatch(token, @"\Act-[a-zA-Z0-9_-]{5,256}\z")) using (CheckoutForm form = new CheckoutForm(token)) form.ShowDialog(FindForm());
                 }
                 catch (Exception error) { Error(error); } finally { busy = false; Buttons(); }
                 // After the form closes the payment result is unknown locally, so access is
