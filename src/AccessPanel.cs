@@ -92,9 +92,9 @@ namespace BadassVpn
                     string pass = form.Value; busy = true; Buttons();
                     try
                     {
-                        // Files over 128 KiB (131072 bytes) are rejected before being read into
-                        // memory.
-                        FileInfo info = new FileInfo(dialog.FileName); if (info.Length > 131072) throw new AccessProblem("Файл доступа слишком большой.");
+                        // Files over RecoveryBackup.Limit (128 KiB) are rejected before being read
+                        // into memory.
+                        FileInfo info = new FileInfo(dialog.FileName); if (info.Length > RecoveryBackup.Limit) throw new AccessProblem("Файл доступа слишком большой.");
                         byte[] data = File.ReadAllBytes(dialog.FileName);
                         await Task.Run(() => api.Restore(data, pass));
                         message.Text = "Доступ восстановлен. Проверяем подписку…";

@@ -6,7 +6,7 @@ namespace BadassVpn
 {
 public static class RecoveryBackup
 {
- static readonly byte[] Header=Encoding.ASCII.GetBytes("BADASS01"); const int Iterations=210000; const int Limit=131072;
+ static readonly byte[] Header=Encoding.ASCII.GetBytes("BADASS01"); const int Iterations=210000; internal const int Limit=131072;
  static byte[] Random(int size){byte[] b=new byte[size];using(var r=RandomNumberGenerator.Create())r.GetBytes(b);return b;}
  /// <summary>
  /// Passwords outside 12 to 256 characters are rejected before key derivation.
