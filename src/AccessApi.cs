@@ -115,9 +115,8 @@ namespace BadassVpn {
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) {
                 var buffer = new char[4096]; var builder = new StringBuilder(); int read;
                 while ((read = reader.Read(buffer, 0, buffer.Length)) > 0) {
-                    // The body is capped at 65536 characters, matching the serializer's
-                    // MaxJsonLength.
-                    if (builder.Length + read > 65536) { throw new AccessProblem("Некорректный ответ сервиса."); }
+                    // The body is capped at the serializer's MaxJsonLength in characters.
+                    if (builder.Length + read > JsonCodec.MaxJsonLength) { throw new AccessProblem("Некорректный ответ сервиса."); }
                     builder.Append(buffer, 0, read);
                 }
                 Dictionary<string, object> data;
