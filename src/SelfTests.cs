@@ -153,8 +153,8 @@ public static class SelfTests {
         test("AWG control template rejected", () => Reject(Fixture().Replace("[Peer]", "I1 = <r\u0001>\n[Peer]")));
         test("peer endpoint required", () => Reject(Fixture().Replace("Endpoint = 192.0.2.1:51820\n", "")));
         test("IPv4 prefix bounded", () => Reject(Fixture().Replace("10.0.0.2/32", "10.0.0.2/33")));
-        // The fixture plus 65536 spaces must exceed the parser's size limit.
-        test("oversized config rejected", () => Reject(Fixture() + new string(' ', 65536)));
+        // The fixture plus MaxBytes spaces must exceed the parser's size limit.
+        test("oversized config rejected", () => Reject(Fixture() + new string(' ', ConfigParser.MaxBytes)));
         test("duplicate private key rejected", () => Reject(Fixture().Replace("[Peer]", "PrivateKey = " + Key() + "\n[Peer]")));
         test("bad endpoint port rejected", () => Reject(Fixture().Replace(":51820", ":65536")));
         test("key not emitted into error", () => {
