@@ -28,7 +28,8 @@ namespace BadassVpn {
             if (phase == value) { return; }
             phase = value;
             // Starting restarts the clock; Waiting keeps it running from Starting, so elapsed
-            // seconds cover both phases. Connected and Hidden clear it, so a later wait starts at 0.
+            // seconds cover both phases. Connected and Hidden clear it, so a later wait starts
+            // at 0.
             if (value == ConnectionVisual.Starting) { frame = 0; elapsed.Restart(); }
             else if (value == ConnectionVisual.Waiting && !elapsed.IsRunning) { elapsed.Start(); }
             else if (value == ConnectionVisual.Hidden || value == ConnectionVisual.Connected) { elapsed.Reset(); }

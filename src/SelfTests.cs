@@ -286,7 +286,8 @@ public static class SelfTests {
                     Assert(changed);
                     motion.SetPhase(ConnectionVisual.Connected);
                     Assert(ConnectionMotion.Title(motion.Phase) == "СЕРВЕР ОТВЕЧАЕТ");
-                    // A wait that follows a reply counts its seconds from zero, not from the first wait.
+                    // A wait that follows a reply counts its seconds from zero, not from the
+                    // first wait.
                     System.Threading.Thread.Sleep(300);
                     motion.SetPhase(ConnectionVisual.Waiting);
                     var clock = (System.Diagnostics.Stopwatch)typeof(ConnectionMotion).GetField("elapsed",
